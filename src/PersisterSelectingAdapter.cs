@@ -1,0 +1,68 @@
+using System.Web.UI.Adapters;
+using DotNetNuke.Entities.Portals;
+using DotNetNuke.Framework;
+using DotNetNuke.Entities.Users;
+using DotNetNuke.Common;
+
+/// <summary>
+/// Picks a state persister per request from a portal setting and the visitor's role.
+/// </summary>
+internal sealed class PersisterSelectingAdapter : PageAdapter
+{
+    public override System.Web.UI.PageStatePersister GetStatePersister()
+    {
+        PortalSettings _portalSettings = Globals.GetPortalSettings();
+        UserInfo currUser = ServiceLocator<IUserController, UserController>.Instance.GetCurrentUserInfo();
+
+        // An unset or unknown value falls through to the default persister.
+        string friendlyName = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1051774), _portalSettings.PortalId, null);
+        switch (friendlyName)
+        {
+            case "_DoNotAdapt_":{ return new System.Web.UI.HiddenFieldPageStatePersister(this.Page); }
+            case "_ForceSession_":{ return new System.Web.UI.SessionPageStatePersister(this.Page); }
+            case "_ForceFile_":
+            case "_ForceDb_": 
+                {
+                    bool enableViewState = false;
+                    // User id 0 is treated the same as no user, that is as an anonymous visitor.
+                    if (currUser == null || currUser.UserID == 0)
+                    {
+                        // Anonymous visitors and ordinary users default to on; superusers and
+                        // administrators default to off.
+                        enableViewState = PortalController.GetPortalSettingAsBoolean(ResourceStrings.ResolveString(1051784), _portalSettings.PortalId, true);
+                    }
+                    else if (currUser.IsSuperUser)
+                    {
+                        enableViewState = PortalController.GetPortalSettingAsBoolean(ResourceStrings.ResolveString(1052473), _portalSettings.PortalId, false);
+                    }
+                    else if (currUser.IsInRole(_portalSettings.AdministratorRoleName))
+                    {
+                        enableViewState = PortalController.GetPortalSettingAsBoolean(ResourceStrings.ResolveString(1051883), _portalSettings.PortalId, false);
+                    }
+                    else
+                    {
+                        enableViewState = PortalController.GetPortalSettingAsBoolean(ResourceStrings.ResolveString(1051864), _portalSettings.PortalId, true);
+                    }
+
+                    if (enableViewState)
+                    {
+                        switch (friendlyName)
+                        {
+                            case "_ForceFile_":
+                                {
+                                    return new FileStatePersister(this.Page);
+                                }
+                            case "_ForceDb_":
+                                {
+                                    return new DbStatePersister(this.Page);
+                                }
+                        }
+                    }
+                }
+                // When the role's setting is off, the default persister is used instead of file or
+                // database storage.
+                break;
+        }
+        return base.GetStatePersister();
+    }
+}
