@@ -699,7 +699,7 @@ internal sealed class ModuleUpgrader : IUpgradeable
     }
     internal void SetCacheExpiry(int moduleId, DateTime expiryTime)
     {
-        PortalDataGateway.GetInstance().UpdateCacheExpiry(moduleId, expiryTime);
+        PortalDataGateway.GetInstance().Purge(moduleId, expiryTime);
     }
     internal void RemoveCacheItem(int itemId)
     {

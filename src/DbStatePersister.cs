@@ -15,7 +15,7 @@ internal sealed class DbStatePersister : CachingStatePersister
     }
     internal override string LoadState(int portalId, string cacheKey, DateTime cachedTime)
     {
-        string serializedContent = new ModuleUpgrader().__n121bfbc159acfeed18fbf7a0(portalId, cacheKey);
+        string serializedContent = new ModuleUpgrader().GetPortalSetting(portalId, cacheKey);
         return serializedContent;
     }
 

@@ -6,6 +6,7 @@ using DotNetNuke.Common;
 using DotNetNuke.Common.Utilities;
 using DotNetNuke.Services.OutputCache;
 using System.Data;
+using System.IO;
 
 using System.IO.Compression;
 using System.Text;
@@ -17,6 +18,12 @@ internal sealed class OutputCacheFilter : OutputCacheResponseFilter
 {
 
 	OutputCachingProvider outputCachingProvider;
+
+	internal OutputCacheFilter(Stream filterChain, string cacheKey, TimeSpan cacheDuration, int maxVaryByCount, OutputCachingProvider provider)
+		: base(filterChain, cacheKey, cacheDuration, maxVaryByCount)
+	{
+		SetProvider(provider);
+	}
 
 	internal OutputCachingProvider GetProvider()
 	{
@@ -86,7 +93,7 @@ internal sealed class ModuleUpgrader2
 
     internal void RemoveCacheItem(int itemId)
     {
-        PageCacheData.GetInstance().DeleteCacheItem(itemId);
+        PageCacheData.GetInstance().DeletePortalCache(itemId);
     }
 
     internal void PurgeExpired()

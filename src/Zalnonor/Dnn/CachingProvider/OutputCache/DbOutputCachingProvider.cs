@@ -27,7 +27,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
 
 		public override void Remove(int tabId)
 		{
-			new ModuleUpgrader2().RemoveTabCache(tabId);
+			new ModuleUpgrader2().RemoveModuleCache(tabId);
 		}
 
 		[Obsolete("This method was deprecated in 5.2.1")]
@@ -39,7 +39,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
 
 		public override void PurgeCache(int portalId)
 		{
-			new ModuleUpgrader2().RemoveModuleCache(portalId);
+			new ModuleUpgrader2().RemoveCacheItem(portalId);
 			base.PurgeCache(portalId);
 		}
 
@@ -52,7 +52,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
 
 		public override void PurgeExpiredItems(int portalId)
 		{
-			new ModuleUpgrader2().RemoveCacheItem(portalId);
+			new ModuleUpgrader2().PurgeExpired();
 			base.PurgeExpiredItems(portalId);
 		}
 
@@ -78,7 +78,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
 		  // existing entries can still be served.
 		  if (!IsCacheKeyEnabled(DnnCachingProviderParts.OutputCache.DbOutputCachingProvider)) return;
 
-			new ModuleUpgrader2().AddCachedOutput(cache);
+			new ModuleUpgrader2().AddCacheItem(cache);
 		}
 
 		#endregion
