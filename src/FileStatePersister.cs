@@ -7,7 +7,7 @@ using Zalnonor.Licensing.v1_0.Product.DnnCachingProvider;
 
 /// <summary>
 /// Keeps page state as one text file per request under the host map path, grouped by portal and by
-/// the UTC day of the save.
+/// the UTC year, month, day, hour and minute of the save.
 /// </summary>
 internal sealed class FileStatePersister : CachingStatePersister
 {
@@ -73,9 +73,9 @@ internal sealed class FileStatePersister : CachingStatePersister
     }
     internal static string GetOrCreateDirectory(int portalId, string cacheKey, DateTime cachedTime, bool create)
     {
-        // Layout is root, portal id, then the save date as yyyyMMdd, e.g. 3 and 2024-05-07 give
-        // "3\20240507".
-        string retVal = Path.Combine(EnsureRootDirectory(), Path.Combine(portalId.ToString(), cachedTime.ToString("yyyyMMdd")));
+        // Layout is root, portal id, then one "h-" folder each for the save's year, month, day, hour
+        // and minute, e.g. 3 and 2024-05-07 10:30 give "3/h-2024/h-05/h-07/h-10/h-30".
+        string retVal = Path.Combine(EnsureRootDirectory(), Path.Combine(portalId.ToString(), cachedTime.ToString("'h-'yyyy'/h-'MM'/h-'dd'/h-'HH'/h-'mm")));
         if (create)
         {
             if (!Directory.Exists(retVal))
@@ -99,10 +99,10 @@ internal sealed class FileStatePersister : CachingStatePersister
 
     private static string CombineWithinDirectory(string directory, string fileName)
     {
-        // The trailing separator stops a sibling such as "20240507x" from passing the prefix test.
+        // The trailing separator stops a sibling such as "h-30x" from passing the prefix test.
         string fullDirectory = Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
         string fullPath = Path.GetFullPath(Path.Combine(directory, fileName));
-        // Rejects any key that after path resolution lands outside the day folder, e.g. one
+        // Rejects any key that after path resolution lands outside the minute folder, e.g. one
         // holding "..".
         if (!fullPath.StartsWith(fullDirectory, StringComparison.OrdinalIgnoreCase))
         {
@@ -138,9 +138,9 @@ internal sealed class FileStatePersister : CachingStatePersister
     }
     internal bool IsDirectoryExpired(string path, DateTime expirationTime)
     {
-        // Reads the last five path segments as year, month, day, hour and minute; any segment that
-        // is not a number makes the folder count as not expired.
-        string[] pathParts = path.Split('\\');
+        // Reads the last five path segments, less their "h-", as year, month, day, hour and minute;
+        // any segment that is not a number makes the folder count as not expired.
+        string[] pathParts = path.Replace("h-", string.Empty).Split(Path.DirectorySeparatorChar);
 
         int minute, hour, day, month, year;
 
