@@ -45,10 +45,11 @@ public class DbStatePersisterTests
     {
         var store = new DbStatePersister(new Page());
         var now = DateTime.UtcNow;
-        var first = Entry(35, "session-c", now.AddMinutes(-3), "first");
-        var second = Entry(35, "session-c", now.AddMinutes(-2), "second");
-        var otherSession = Entry(35, "session-d", now.AddMinutes(-2), "other session");
-        var third = Entry(35, "session-c", now.AddMinutes(-1), "third");
+        string session = Guid.NewGuid().ToString();
+        var first = Entry(35, session, now.AddMinutes(-3), "first");
+        var second = Entry(35, session, now.AddMinutes(-2), "second");
+        var otherSession = Entry(35, Guid.NewGuid().ToString(), now.AddMinutes(-2), "other session");
+        var third = Entry(35, session, now.AddMinutes(-1), "third");
         store.SaveState(first, 2);
         store.SaveState(second, 2);
         store.SaveState(otherSession, 2);
