@@ -18,10 +18,10 @@ internal sealed class PersisterSelectingAdapter : PageAdapter
         string friendlyName = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1051774), _portalSettings.PortalId, null);
         switch (friendlyName)
         {
-            case "_DoNotAdapt_":{ return new System.Web.UI.HiddenFieldPageStatePersister(this.Page); }
-            case "_ForceSession_":{ return new System.Web.UI.SessionPageStatePersister(this.Page); }
-            case "_ForceFile_":
-            case "_ForceDb_": 
+            case "Default":{ return new System.Web.UI.HiddenFieldPageStatePersister(this.Page); }
+            case "ofs":{ return new System.Web.UI.SessionPageStatePersister(this.Page); }
+            case "NoViewState":
+            case "Session": 
                 {
                     bool enableViewState = false;
                     // User id 0 is treated the same as no user, that is as an anonymous visitor.
@@ -48,11 +48,11 @@ internal sealed class PersisterSelectingAdapter : PageAdapter
                     {
                         switch (friendlyName)
                         {
-                            case "_ForceFile_":
+                            case "NoViewState":
                                 {
                                     return new FileStatePersister(this.Page);
                                 }
-                            case "_ForceDb_":
+                            case "Session":
                                 {
                                     return new DbStatePersister(this.Page);
                                 }

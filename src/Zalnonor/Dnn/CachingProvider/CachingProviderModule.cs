@@ -41,11 +41,13 @@ namespace Zalnonor.Dnn.CachingProvider
 		private static Type _pageType = typeof(Page);
 		/// <summary>
 		/// Private framework fields set through reflection so a custom adapter can be attached to
-		/// each page.
+		/// each page: Control keeps its adapter in "adapter" and replaces it on first use unless
+		/// "did_adapter_lookup" is set; ControlAdapter keeps its control in "control".
 		/// </summary>
-		private static FieldInfo pageAdapterField = _pageType.GetField("adapter",BindingFlags.Instance | BindingFlags.NonPublic);
+		private static FieldInfo pageAdapterField = typeof(Control).GetField("adapter",BindingFlags.Instance | BindingFlags.NonPublic);
+		private static FieldInfo _adapterLookupField = typeof(Control).GetField("did_adapter_lookup", BindingFlags.Instance | BindingFlags.NonPublic);
 		private static Type _controlAdapterType = typeof(ControlAdapter);
-		private static FieldInfo _controlAdapterPageField = _controlAdapterType.GetField("_page", BindingFlags.Instance | BindingFlags.NonPublic);
+		private static FieldInfo _controlAdapterPageField = _controlAdapterType.GetField("control", BindingFlags.Instance | BindingFlags.NonPublic);
 		#endregion
 
 		#region IHttpModule Members
@@ -320,6 +322,7 @@ namespace Zalnonor.Dnn.CachingProvider
 				// The adapter needs its page field set by hand because it is attached outside the
 				// normal adapter creation.
 				pageAdapterField.SetValue(page, adapter);
+				_adapterLookupField.SetValue(page, true);
 				_controlAdapterPageField.SetValue(adapter, page);
 			}
 		}
