@@ -132,7 +132,7 @@ namespace DotNetNuke.Services.Localization
         /// </summary>
         public static string GetString(string key)
         {
-            return GetString(key, "~/App_GlobalResources/SharedResources");
+            return GetString(key, "~/Resources/SharedResources");
         }
 
         /// <summary>

@@ -10,11 +10,12 @@ namespace DotNetNuke.UI.Skins
     public static class Skin
     {
         /// <summary>
-        /// Shows the message at the top of the module control.
+        /// Shows the message in the module control, after its own controls, so that their view state
+        /// keeps its places.
         /// </summary>
         public static void AddModuleMessage(Control control, string message, Controls.ModuleMessage.ModuleMessageType moduleMessageType)
         {
-            control.Controls.AddAt(0, new LiteralControl("<div class=\"dnnModuleMessage " + moduleMessageType + "\">" + HttpUtility.HtmlEncode(message) + "</div>"));
+            control.Controls.Add(new LiteralControl("<div class=\"dnnModuleMessage " + moduleMessageType + "\">" + HttpUtility.HtmlEncode(message) + "</div>"));
         }
     }
 }
