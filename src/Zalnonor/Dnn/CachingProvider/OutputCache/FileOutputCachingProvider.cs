@@ -162,8 +162,8 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
         #region Public Methods
 
         /// <summary>
-        /// Expired entries are purged first, but the count is of ".Settings" files, which purging
-        /// leaves in place.
+        /// Expired entries are purged first, then the ".Data" files, the entries that can still be
+        /// served, are counted.
         /// </summary>
         public override int GetItemCount(int tabId)
         {
@@ -173,7 +173,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
             PurgeExpiredFiles(tabCacheRootPath, errorList, ref purgeCount);
             // This call creates the tab folder if absent, so counting a tab with no cache yields 0
             // rather than throwing.
-            return Directory.GetFiles(GetTabCachePath(tabId), "*.Settings").Length;
+            return Directory.GetFiles(GetTabCachePath(tabId), "*.Data").Length;
         }
 
         private JavaScriptSerializer _serializer = new JavaScriptSerializer();
