@@ -15,7 +15,7 @@ using Xunit;
 [Collection("System.Web")]
 public class SettingsScreenTests
 {
-    static readonly Lazy<SiteHost> Site = new Lazy<SiteHost>(SiteHost.Start);
+    static readonly Lazy<SiteHost> Site = new Lazy<SiteHost>(() => SiteHost.Start(false));
 
     static string Field(string html, string name)
     {
@@ -66,11 +66,12 @@ public class SettingsScreenTests
 }
 
 /// <summary>
-/// Runs in the site's application domain: requests, and the portal's settings there.
+/// Runs in the site's application domain: requests, and the portal's settings there. The site is the
+/// example site, with or without the caching module's web.config line.
 /// </summary>
 public class SiteHost : MarshalByRefObject
 {
-    internal static SiteHost Start()
+    internal static SiteHost Start(bool withModule)
     {
         string root = AppDomain.CurrentDomain.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, "example", "site")))
@@ -88,7 +89,7 @@ public class SiteHost : MarshalByRefObject
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             File.Copy(file, target);
         }
-        File.WriteAllLines(Path.Combine(site, "web.config"), File.ReadAllLines(Path.Combine(site, "web.config")).Where(line => !line.Contains("CachingProviderModule")));
+        File.WriteAllLines(Path.Combine(site, "web.config"), File.ReadAllLines(Path.Combine(site, "web.config")).Where(line => withModule || !line.Contains("CachingProviderModule")));
         File.Copy(Path.Combine(source, "Settings.ascx"), Path.Combine(module, "Settings.ascx"));
         File.Copy(Path.Combine(source, "App_LocalResources", "Settings.ascx.resx"), Path.Combine(module, "App_LocalResources", "Settings.ascx.resx"));
         foreach (string dll in Directory.GetFiles(AppDomain.CurrentDomain.BaseDirectory, "*.dll"))
@@ -106,10 +107,10 @@ public class SiteHost : MarshalByRefObject
     /// <summary>
     /// A GET, or with a body a form POST, of the page; returns what it rendered.
     /// </summary>
-    public string Request(string page, string form)
+    public string Request(string page, string form, string query = null)
     {
         var output = new StringWriter();
-        HttpRuntime.ProcessRequest(form == null ? new SimpleWorkerRequest(page, null, output) : new FormPostRequest(page, output, form));
+        HttpRuntime.ProcessRequest(form == null ? new SimpleWorkerRequest(page, query, output) : new FormPostRequest(page, output, form));
         return output.ToString();
     }
 

@@ -170,8 +170,8 @@ namespace Zalnonor.Dnn.CachingProvider
 			// only if url contains Cache.aspx
 			string url = VirtualPathUtility.ToAbsolute("~/") + "cache.aspx";
 
-			// Plain substring match on the full URL, ignoring case.
-			if (request.Url.ToString().IndexOf(url, StringComparison.InvariantCultureIgnoreCase) == -1)
+			// Substring match on the URL's path, ignoring case; the query string does not count.
+			if (request.Url.AbsolutePath.IndexOf(url, StringComparison.InvariantCultureIgnoreCase) == -1)
 			{
 				return false;
 			}
@@ -186,10 +186,19 @@ namespace Zalnonor.Dnn.CachingProvider
 			// get tab info
 			PortalSettings settings = Globals.GetPortalSettings();
 			int portalId = settings.PortalId;
-			// Throws on a non-numeric currenttab value.
-			_tabId = int.Parse(tabValue);
+			// A non-numeric currenttab value, or one that names no tab of the portal, is not cached.
+			int tabId;
+			if (!int.TryParse(tabValue, out tabId))
+			{
+				return false;
+			}
+			_tabId = tabId;
 			var tc = new TabController();
 			_tab = tc.GetTab(_tabId.Value, portalId, false);
+			if (_tab == null)
+			{
+				return false;
+			}
 
 			// load cache provider info from the tab and from portal
 			DetectOutputCacheProvider(context);
@@ -276,14 +285,15 @@ namespace Zalnonor.Dnn.CachingProvider
 			foreach (string varyParam in context.Request.QueryString)
 			{
 				// SortedDictionary keeps the key components in key order, so parameter order in
-				// the URL does not change the key. A null key (a bare query value) would throw
-				// here.
-				keyComponents.Add(varyParam, context.Request.QueryString[varyParam]);
+				// the URL does not change the key. A bare query value has no name and is kept
+				// under the empty name.
+				string paramName = varyParam ?? string.Empty;
+				keyComponents.Add(paramName, context.Request.QueryString[varyParam]);
 
 				// keep list for inclusions
 				if (_vary)
 				{
-					cacheVaryInclude.Add(varyParam);
+					cacheVaryInclude.Add(paramName);
 				}
 			}
 
