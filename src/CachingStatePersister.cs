@@ -20,11 +20,11 @@ internal abstract class CachingStatePersister : PageStatePersister
     static CachingStatePersister()
     {
         PageType = typeof(System.Web.UI.Page);
-        // These are non-public members of Page read by reflection; if a name is missing the
-        // property is null and the first Load or Save throws.
+        // These members of Page are read by reflection (ViewStateUserKey is public, the others
+        // non-public); if a name is missing the property is null and the first Load or Save throws.
         _requestValueCollectionField = PageType.GetProperty("RequestValueCollection", BindingFlags.NonPublic | BindingFlags.Instance);
         _savedStateIdentifierRequestKeyField = PageType.GetProperty("SavedStateIdentifierRequestKey", BindingFlags.NonPublic | BindingFlags.Instance);
-        _viewStateUserKeyField = PageType.GetProperty("ViewStateUserKey", BindingFlags.NonPublic | BindingFlags.Instance);
+        _viewStateUserKeyField = PageType.GetProperty("ViewStateUserKey", BindingFlags.Public | BindingFlags.Instance);
     }
 
     protected CachingStatePersister(System.Web.UI.Page pg) : base(pg) { }
@@ -51,7 +51,8 @@ internal abstract class CachingStatePersister : PageStatePersister
             }
             else
             {
-                string cacheKeyCopy = cacheKey;
+                // A postback without a key has no number after a dash and loads nothing.
+                string cacheKeyCopy = cacheKey ?? string.Empty;
                 // The key is "guid-ticks"; the number after the last dash is the UTC save time,
                 // e.g. "...-638500000000000000".
                 int lastDash = cacheKeyCopy.LastIndexOf("-", StringComparison.Ordinal);

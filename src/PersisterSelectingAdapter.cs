@@ -24,8 +24,8 @@ internal sealed class PersisterSelectingAdapter : PageAdapter
             case "Session": 
                 {
                     bool enableViewState = false;
-                    // User id 0 is treated the same as no user, that is as an anonymous visitor.
-                    if (currUser == null || currUser.UserID == 0)
+                    // No user, or DNN's anonymous user with id -1, is an anonymous visitor.
+                    if (currUser == null || currUser.UserID == -1)
                     {
                         // Anonymous visitors and ordinary users default to on; superusers and
                         // administrators default to off.
