@@ -31,7 +31,7 @@ internal abstract class CachingStatePersister : PageStatePersister
 
     internal abstract string GetProviderName();
     internal abstract string LoadState(int portalId, string cacheKey, DateTime cachedTime);
-    internal abstract void SaveState(SessionCacheEntry dto, int penaltyPercent);
+    internal abstract void SaveState(SessionCacheEntry dto, int sessionHistoryCount);
     internal abstract void PurgeExpired(int portalId, DateTime toDate);
     /// <summary>
     /// Reads the view-state and control-state information from the persisted cache entry.
@@ -108,7 +108,7 @@ internal abstract class CachingStatePersister : PageStatePersister
             string cacheKey = Guid.NewGuid().ToString() + "-" + cachedTime.Ticks;
             string serializedContent = StateFormatter.Serialize(pair);
             var _portalSettings = Globals.GetPortalSettings();
-            int penaltyPercent = PortalController.GetPortalSettingAsInteger(ResourceStrings.ResolveString(1052488), _portalSettings.PortalId, 0);
+            int sessionHistoryCount = PortalController.GetPortalSettingAsInteger(ResourceStrings.ResolveString(1052488), _portalSettings.PortalId, 0);
             // An unlicensed portal stores nothing and no key goes back to the page, so the next
             // postback has no state.
             if (!CachingProviderController.HasFeature(_portalSettings.PortalId, GetProviderName()))
@@ -131,7 +131,7 @@ internal abstract class CachingStatePersister : PageStatePersister
                 cachedTime = cachedTime,
                 content = serializedContent
             };
-            that.SaveState(dto, penaltyPercent);
+            that.SaveState(dto, sessionHistoryCount);
             // The key is handed back to the page after storing, so it is only posted back once the
             // entry exists.
             _viewStateUserKeyField.SetValue(Page, cacheKey, null);

@@ -691,23 +691,23 @@ internal sealed class PageCacheData
     }
 }
 
-internal sealed class ModuleUpgrader : IUpgradeable
+internal sealed class ViewStateController : IUpgradeable
 {
-    internal string GetPortalSetting(int portalId, string settingName)
+    internal string GetViewState(int portalId, string cacheKey)
     {
-        return PortalDataGateway.GetInstance().GetPortalSetting(portalId, settingName);
+        return PortalDataGateway.GetInstance().GetViewState(portalId, cacheKey);
     }
-    internal void SetCacheExpiry(int moduleId, DateTime expiryTime)
+    internal void PurgeViewState(int portalId, DateTime expiredTime)
     {
-        PortalDataGateway.GetInstance().Purge(moduleId, expiryTime);
+        PortalDataGateway.GetInstance().Purge(portalId, expiredTime);
     }
     internal void RemoveCacheItem(int itemId)
     {
         PortalDataGateway.GetInstance().DeleteCacheEntry(itemId);
     }
-    internal void SaveModuleCache(SessionCacheEntry entry, int restoreValue)
+    internal void SaveViewState(SessionCacheEntry entry, int sessionHistoryCount)
     {
-        PortalDataGateway.GetInstance().InsertSessionCache(entry, restoreValue);
+        PortalDataGateway.GetInstance().InsertSessionCache(entry, sessionHistoryCount);
     }
     /// <summary>
     /// Registers the cleanup schedule only when upgrading to one specific version, and only if no

@@ -2,7 +2,7 @@ using System;
 using Zalnonor.Licensing.v1_0.Product.DnnCachingProvider;
 
 /// <summary>
-/// Keeps page state in the database through ModuleUpgrader; the time part of the key is not used to
+/// Keeps page state in the database through ViewStateController; the time part of the key is not used to
 /// look it up.
 /// </summary>
 internal sealed class DbStatePersister : CachingStatePersister
@@ -15,17 +15,16 @@ internal sealed class DbStatePersister : CachingStatePersister
     }
     internal override string LoadState(int portalId, string cacheKey, DateTime cachedTime)
     {
-        string serializedContent = new ModuleUpgrader().GetPortalSetting(portalId, cacheKey);
-        return serializedContent;
+        return new ViewStateController().GetViewState(portalId, cacheKey);
     }
 
-    internal override void SaveState(SessionCacheEntry dto, int penaltyPercent)
+    internal override void SaveState(SessionCacheEntry dto, int sessionHistoryCount)
     {
-        new ModuleUpgrader().SaveModuleCache(dto, penaltyPercent);
+        new ViewStateController().SaveViewState(dto, sessionHistoryCount);
     }
     internal override void PurgeExpired(int portalId, DateTime toDate)
     {
         // Expiry is left to the database for the given portal and cutoff date.
-        new ModuleUpgrader().SetCacheExpiry(portalId, toDate);
+        new ViewStateController().PurgeViewState(portalId, toDate);
     }
 }

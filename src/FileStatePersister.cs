@@ -37,7 +37,7 @@ internal sealed class FileStatePersister : CachingStatePersister
         string serializedContent = File.ReadAllText(fileName);
         return serializedContent;
     }
-    internal override void SaveState(SessionCacheEntry dto, int penaltyPercent)
+    internal override void SaveState(SessionCacheEntry dto, int sessionHistoryCount)
     {
         string fileName = GetStateFilePath(dto.portalId, dto.cacheKey, dto.cachedTime);
         // Only the content is written; the time and key are carried by the folder and file name.

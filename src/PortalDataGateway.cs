@@ -19,7 +19,7 @@ internal sealed class PortalDataGateway
     }
 
 
-    internal string GetPortalSetting(int portalId, string cacheKey)
+    internal string GetViewState(int portalId, string cacheKey)
     {
         return DataProvider.Instance().ExecuteScalar<string>(
             "ZalnonorOutputCache_GetOutput",
@@ -48,9 +48,9 @@ internal sealed class PortalDataGateway
 
 
     /// <summary>
-    /// maxVaryByCount goes to the stored procedure with the entry.
+    /// sessionHistoryCount goes to the stored procedure with the entry.
     /// </summary>
-    internal void InsertSessionCache(SessionCacheEntry cache, int maxVaryByCount)
+    internal void InsertSessionCache(SessionCacheEntry cache, int sessionHistoryCount)
     {
         DataProvider.Instance().ExecuteNonQuery(
             "ZalnonorOutputCache_SetOutput",
@@ -60,7 +60,7 @@ internal sealed class PortalDataGateway
             cache.sessionId,
             cache.cachedTime,
             cache.content,
-            maxVaryByCount);
+            sessionHistoryCount);
     }
 
 

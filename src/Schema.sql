@@ -14,19 +14,19 @@ CREATE TABLE IF NOT EXISTS ZalnonorOutputCache (
 
 DELIMITER //
 
--- Stores one entry; with maxVaryByCount above 0, keeps only that many newest entries of the same
--- portal and session.
-CREATE OR REPLACE PROCEDURE ZalnonorOutputCache_SetOutput(IN p_id BIGINT, IN p_portalId INT, IN p_cacheKey VARCHAR(100), IN p_sessionId VARCHAR(100), IN p_cachedTime DATETIME(3), IN p_content LONGTEXT, IN p_maxVaryByCount INT)
+-- Stores one entry; with sessionHistoryCount above 0, keeps only that many newest entries of the
+-- same portal and session.
+CREATE OR REPLACE PROCEDURE ZalnonorOutputCache_SetOutput(IN p_id BIGINT, IN p_portalId INT, IN p_cacheKey VARCHAR(100), IN p_sessionId VARCHAR(100), IN p_cachedTime DATETIME(3), IN p_content LONGTEXT, IN p_sessionHistoryCount INT)
 BEGIN
     INSERT INTO ZalnonorOutputCache (id, portalId, cacheKey, sessionId, cachedTime, content)
     VALUES (NULLIF(p_id, 0), p_portalId, p_cacheKey, p_sessionId, p_cachedTime, p_content);
-    IF p_maxVaryByCount > 0 THEN
+    IF p_sessionHistoryCount > 0 THEN
         DELETE FROM ZalnonorOutputCache
         WHERE portalId = p_portalId AND sessionId = p_sessionId
           AND id NOT IN (SELECT id FROM (SELECT id FROM ZalnonorOutputCache
                                          WHERE portalId = p_portalId AND sessionId = p_sessionId
                                          ORDER BY cachedTime DESC, id DESC
-                                         LIMIT p_maxVaryByCount) AS newest);
+                                         LIMIT p_sessionHistoryCount) AS newest);
     END IF;
 END //
 

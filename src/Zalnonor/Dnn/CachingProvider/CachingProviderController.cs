@@ -300,7 +300,7 @@ namespace Zalnonor.Dnn.CachingProvider
 
 			results.Add("Upgrade Step: Registered module types" + new ModuleUpgrader2().UpgradeModule(version));
 
-			results.Add(ResourceStrings.ResolveString(1049850) + new ModuleUpgrader().UpgradeModule( version ));
+			results.Add(ResourceStrings.ResolveString(1049850) + new ViewStateController().UpgradeModule( version ));
 
 			return string.Join("<br />", results.ToArray());
 		}
