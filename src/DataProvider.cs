@@ -656,13 +656,13 @@ internal sealed class PageCacheData
     {
         return instance;
     }
-    internal IDataReader ExecuteCacheReader(int itemId, string name)
+    internal IDataReader ExecuteCacheReader(int tabId, string cacheKey)
     {
-        return DataProvider.Instance().ExecuteReader(ResourceStrings.ResolveString(1050155), new object[] { itemId, name });
+        return DataProvider.Instance().ExecuteReader(ResourceStrings.ResolveString(1050155), new object[] { tabId, cacheKey });
     }
-    internal int GetPageCount(int moduleId)
+    internal int GetItemCount(int tabId)
     {
-        return DataProvider.Instance().ExecuteScalar<int>(ResourceStrings.ResolveString(1050226), new object[] { moduleId });
+        return DataProvider.Instance().ExecuteScalar<int>(ResourceStrings.ResolveString(1050226), new object[] { tabId });
     }
     internal void ClearCache()
     {

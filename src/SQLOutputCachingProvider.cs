@@ -72,18 +72,18 @@ internal sealed class OutputCacheFilter : OutputCacheResponseFilter
 }
 
 
-internal sealed class ModuleUpgrader2
+internal sealed class OutputCacheController
     : DotNetNuke.Entities.Modules.IUpgradeable
 {
 
-    internal CachedOutput GetOutputByKey(int portalId, string cacheKey)
+    internal CachedOutput GetOutputByKey(int tabId, string cacheKey)
     {
-        return CBO.FillObject<CachedOutput>(PageCacheData.GetInstance().ExecuteCacheReader(portalId, cacheKey));
+        return CBO.FillObject<CachedOutput>(PageCacheData.GetInstance().ExecuteCacheReader(tabId, cacheKey));
     }
 
     internal int GetItemCount(int tabId)
     {
-        return PageCacheData.GetInstance().GetPageCount(tabId);
+        return PageCacheData.GetInstance().GetItemCount(tabId);
     }
 
     internal void ClearCache()
@@ -91,9 +91,9 @@ internal sealed class ModuleUpgrader2
         PageCacheData.GetInstance().ClearCache();
     }
 
-    internal void RemoveCacheItem(int itemId)
+    internal void PurgePortalCache(int portalId)
     {
-        PageCacheData.GetInstance().DeletePortalCache(itemId);
+        PageCacheData.GetInstance().DeletePortalCache(portalId);
     }
 
     internal void PurgeExpired()
@@ -101,7 +101,7 @@ internal sealed class ModuleUpgrader2
         PageCacheData.GetInstance().PurgeCache();
     }
 
-    internal void RemoveModuleCache(int tabId)
+    internal void RemoveTabCache(int tabId)
     {
         PageCacheData.GetInstance().DeleteTabCache(tabId);
     }

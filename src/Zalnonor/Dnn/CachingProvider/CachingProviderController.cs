@@ -298,7 +298,7 @@ namespace Zalnonor.Dnn.CachingProvider
 				results.Add("There was an error upgrading the Zalnonor Caching Provider.");
 			}
 
-			results.Add("Upgrade Step: Registered module types" + new ModuleUpgrader2().UpgradeModule(version));
+			results.Add("Upgrade Step: Registered module types" + new OutputCacheController().UpgradeModule(version));
 
 			results.Add(ResourceStrings.ResolveString(1049850) + new ViewStateController().UpgradeModule( version ));
 

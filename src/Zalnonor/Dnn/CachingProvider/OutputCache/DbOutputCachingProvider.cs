@@ -15,7 +15,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
 		
 		public override int GetItemCount(int tabId)
 		{
-			return new ModuleUpgrader2().GetItemCount(tabId);
+			return new OutputCacheController().GetItemCount(tabId);
 		}
 
 		public override byte[] GetOutput(int tabId, string cacheKey)
@@ -27,32 +27,32 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
 
 		public override void Remove(int tabId)
 		{
-			new ModuleUpgrader2().RemoveModuleCache(tabId);
+			new OutputCacheController().RemoveTabCache(tabId);
 		}
 
 		[Obsolete("This method was deprecated in 5.2.1")]
 		public override void PurgeCache()
 		{
-			new ModuleUpgrader2().ClearCache();
+			new OutputCacheController().ClearCache();
 			base.PurgeCache();
 		}
 
 		public override void PurgeCache(int portalId)
 		{
-			new ModuleUpgrader2().RemoveCacheItem(portalId);
+			new OutputCacheController().PurgePortalCache(portalId);
 			base.PurgeCache(portalId);
 		}
 
 		[Obsolete("This method was deprecated in 5.2.1")]
 		public override void PurgeExpiredItems()
 		{
-			new ModuleUpgrader2().PurgeExpired();
+			new OutputCacheController().PurgeExpired();
 			base.PurgeExpiredItems();
 		}
 
 		public override void PurgeExpiredItems(int portalId)
 		{
-			new ModuleUpgrader2().PurgeExpired();
+			new OutputCacheController().PurgeExpired();
 			base.PurgeExpiredItems(portalId);
 		}
 
@@ -64,12 +64,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
 
 		internal override CachedOutput GetCachedOutput( int tabId, string cacheKey )
 		{
-			CachedOutput cacheInfo = new ModuleUpgrader2().GetOutputByKey(tabId, cacheKey);
-
-			if ( cacheInfo != null )
-				return cacheInfo;
-
-			return null;
+			return new OutputCacheController().GetOutputByKey(tabId, cacheKey);
 		}
 
 		internal override void SaveCachedOutput(CachedOutput cache)
@@ -78,7 +73,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
 		  // existing entries can still be served.
 		  if (!IsCacheKeyEnabled(DnnCachingProviderParts.OutputCache.DbOutputCachingProvider)) return;
 
-			new ModuleUpgrader2().AddCacheItem(cache);
+			new OutputCacheController().AddCacheItem(cache);
 		}
 
 		#endregion
