@@ -3,6 +3,7 @@ using DotNetNuke.Entities.Modules;
 using DotNetNuke.Services.Exceptions;
 using DotNetNuke.Services.Scheduling;
 using System;
+using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
@@ -223,21 +224,21 @@ internal static partial class ResourceStrings {
                     int accumulator = (-908882210 - seed ^ mix) * multiplier % ((seed ^ 1216105886) + mix);
                     IntegerSequences.ChainedSequence sequence = new IntegerSequences.ChainedSequence(-908879223 - seed - mix);
                     sequence.outerValue = accumulator;
-                    ITypedEntry<int> entry = ((ITypedEntryProvider<int>)sequence).GetEntry();
+                    IEnumerator<int> enumerator = sequence.GetEnumerator();
                     try
                     {
-                        while (entry.HasValue())
+                        while (enumerator.MoveNext())
                         {
-                            int value = entry.Value();
+                            int value = enumerator.Current;
                             accumulator ^= value - shift;
                             shift -= 3 + accumulator >> 8;
                         }
                     }
                     finally
                     {
-                        if (entry != null)
+                        if (enumerator != null)
                         {
-                            entry.Flush();
+                            enumerator.Dispose();
                         }
                     }
                     key ^= -~~-~-~-~((seed ^ 90290013) + mix);

@@ -1,4 +1,6 @@
 using System;
+using System.Collections;
+using System.Collections.Generic;
 
 /// <summary>
 /// The types that ResolveString names. The module's string table and its decoder are not part of
@@ -25,7 +27,7 @@ internal static partial class ResourceStrings
 
     private static class IntegerSequences
     {
-        internal sealed class ChainedSequence : ITypedEntryProvider<int>
+        internal sealed class ChainedSequence : IEnumerable<int>
         {
             internal int outerValue;
 
@@ -33,12 +35,12 @@ internal static partial class ResourceStrings
             {
             }
 
-            public ITypedEntry<int> GetEntry()
+            public IEnumerator<int> GetEnumerator()
             {
                 throw new NotSupportedException();
             }
 
-            IStateEntry IEntryProvider.GetEntry()
+            IEnumerator IEnumerable.GetEnumerator()
             {
                 throw new NotSupportedException();
             }
