@@ -13,18 +13,18 @@ using Zalnonor.Dnn.CachingProvider;
 internal abstract class CachingStatePersister : PageStatePersister
 {
     private static readonly Type PageType;
-    private static readonly PropertyInfo _requestValueCollectionField;
-    private static readonly PropertyInfo _savedStateIdentifierRequestKeyField;
-    private static readonly PropertyInfo _viewStateUserKeyField;
+    private static readonly PropertyInfo _requestValueCollectionProperty;
+    private static readonly PropertyInfo _savedStateIdentifierRequestKeyProperty;
+    private static readonly PropertyInfo _viewStateUserKeyProperty;
 
     static CachingStatePersister()
     {
         PageType = typeof(System.Web.UI.Page);
         // These members of Page are read by reflection (ViewStateUserKey is public, the others
         // non-public); if a name is missing the property is null and the first Load or Save throws.
-        _requestValueCollectionField = PageType.GetProperty("RequestValueCollection", BindingFlags.NonPublic | BindingFlags.Instance);
-        _savedStateIdentifierRequestKeyField = PageType.GetProperty("SavedStateIdentifierRequestKey", BindingFlags.NonPublic | BindingFlags.Instance);
-        _viewStateUserKeyField = PageType.GetProperty("ViewStateUserKey", BindingFlags.Public | BindingFlags.Instance);
+        _requestValueCollectionProperty = PageType.GetProperty("RequestValueCollection", BindingFlags.NonPublic | BindingFlags.Instance);
+        _savedStateIdentifierRequestKeyProperty = PageType.GetProperty("SavedStateIdentifierRequestKey", BindingFlags.NonPublic | BindingFlags.Instance);
+        _viewStateUserKeyProperty = PageType.GetProperty("ViewStateUserKey", BindingFlags.Public | BindingFlags.Instance);
     }
 
     protected CachingStatePersister(System.Web.UI.Page pg) : base(pg) { }
@@ -39,12 +39,12 @@ internal abstract class CachingStatePersister : PageStatePersister
     /// <remarks>This overrides the virtual Load method defined in PageStatePersister.</remarks>
     public override void Load()
     {
-        var requestValueCollection = (NameValueCollection)_requestValueCollectionField.GetValue(Page, null);
+        var requestValueCollection = (NameValueCollection)_requestValueCollectionProperty.GetValue(Page, null);
         // No posted form values means no postback, so there is no state to load.
         if (requestValueCollection == null) return;
         try
         {
-            string cacheKey = (string)_savedStateIdentifierRequestKeyField.GetValue(Page, null);
+            string cacheKey = (string)_savedStateIdentifierRequestKeyProperty.GetValue(Page, null);
             if (string.IsNullOrEmpty(cacheKey) && string.IsNullOrEmpty(Page.ViewStateUserKey))
             {
                 return;
@@ -56,11 +56,11 @@ internal abstract class CachingStatePersister : PageStatePersister
                 // The key is "guid-ticks"; the number after the last dash is the UTC save time,
                 // e.g. "...-638500000000000000".
                 int lastDash = cacheKeyCopy.LastIndexOf("-", StringComparison.Ordinal);
-                string rgtPart = cacheKeyCopy.Substring(lastDash + 1);
-                long intValue;
+                string ticksText = cacheKeyCopy.Substring(lastDash + 1);
+                long ticks;
                 // A key whose tail is not a number loads nothing and leaves state empty.
-                if (!long.TryParse(rgtPart, out intValue)) return;
-                DateTime cachedTime = new DateTime(intValue, DateTimeKind.Utc);
+                if (!long.TryParse(ticksText, out ticks)) return;
+                DateTime cachedTime = new DateTime(ticks, DateTimeKind.Utc);
                 var _portalSettings = Globals.GetPortalSettings();
                 // Without the licensed feature no state is read; an admin alert is logged and the
                 // page goes on with empty state.
@@ -122,7 +122,6 @@ internal abstract class CachingStatePersister : PageStatePersister
                 return;
             }
             var session = this.Page.Session;
-            CachingStatePersister that = this;
             dto = new SessionCacheEntry
             {
                 portalId = _portalSettings.PortalId,
@@ -131,10 +130,10 @@ internal abstract class CachingStatePersister : PageStatePersister
                 cachedTime = cachedTime,
                 content = serializedContent
             };
-            that.SaveState(dto, sessionHistoryCount);
+            SaveState(dto, sessionHistoryCount);
             // The key is handed back to the page after storing, so it is only posted back once the
             // entry exists.
-            _viewStateUserKeyField.SetValue(Page, cacheKey, null);
+            _viewStateUserKeyProperty.SetValue(Page, cacheKey, null);
         }
     }
 }

@@ -11,11 +11,11 @@ internal sealed class PersisterSelectingAdapter : PageAdapter
 {
     public override System.Web.UI.PageStatePersister GetStatePersister()
     {
-        PortalSettings _portalSettings = Globals.GetPortalSettings();
+        PortalSettings portalSettings = Globals.GetPortalSettings();
         UserInfo currUser = ServiceLocator<IUserController, UserController>.Instance.GetCurrentUserInfo();
 
         // An unset or unknown value falls through to the default persister.
-        string friendlyName = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1051774), _portalSettings.PortalId, null);
+        string friendlyName = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1051774), portalSettings.PortalId, null);
         switch (friendlyName)
         {
             case "Default":{ return new System.Web.UI.HiddenFieldPageStatePersister(this.Page); }
@@ -29,19 +29,19 @@ internal sealed class PersisterSelectingAdapter : PageAdapter
                     {
                         // Anonymous visitors and ordinary users default to on; superusers and
                         // administrators default to off.
-                        enableViewState = PortalController.GetPortalSettingAsBoolean(ResourceStrings.ResolveString(1051784), _portalSettings.PortalId, true);
+                        enableViewState = PortalController.GetPortalSettingAsBoolean(ResourceStrings.ResolveString(1051784), portalSettings.PortalId, true);
                     }
                     else if (currUser.IsSuperUser)
                     {
-                        enableViewState = PortalController.GetPortalSettingAsBoolean(ResourceStrings.ResolveString(1052473), _portalSettings.PortalId, false);
+                        enableViewState = PortalController.GetPortalSettingAsBoolean(ResourceStrings.ResolveString(1052473), portalSettings.PortalId, false);
                     }
-                    else if (currUser.IsInRole(_portalSettings.AdministratorRoleName))
+                    else if (currUser.IsInRole(portalSettings.AdministratorRoleName))
                     {
-                        enableViewState = PortalController.GetPortalSettingAsBoolean(ResourceStrings.ResolveString(1051883), _portalSettings.PortalId, false);
+                        enableViewState = PortalController.GetPortalSettingAsBoolean(ResourceStrings.ResolveString(1051883), portalSettings.PortalId, false);
                     }
                     else
                     {
-                        enableViewState = PortalController.GetPortalSettingAsBoolean(ResourceStrings.ResolveString(1051864), _portalSettings.PortalId, true);
+                        enableViewState = PortalController.GetPortalSettingAsBoolean(ResourceStrings.ResolveString(1051864), portalSettings.PortalId, true);
                     }
 
                     if (enableViewState)
