@@ -12,7 +12,7 @@ using Zalnonor.Licensing.v1_0.Product.DnnCachingProvider;
 internal sealed class FileStatePersister : CachingStatePersister
 {
     static string basePath = Path.Combine(Globals.HostMapPath, "_ViewStateCache");
-    JavaScriptSerializer oJavaScriptSerializer = new JavaScriptSerializer();
+    JavaScriptSerializer serializer = new JavaScriptSerializer();
 
     internal FileStatePersister(System.Web.UI.Page pg) : base(pg) { }
 
@@ -34,8 +34,7 @@ internal sealed class FileStatePersister : CachingStatePersister
             return null;
         }
         // Returns the formatter string exactly as it was saved.
-        string serializedContent = File.ReadAllText(fileName);
-        return serializedContent;
+        return File.ReadAllText(fileName);
     }
     internal override void SaveState(SessionCacheEntry dto, int sessionHistoryCount)
     {
@@ -47,25 +46,24 @@ internal sealed class FileStatePersister : CachingStatePersister
     {
         // Delete all caches to a certain date
         int deletedCounter = 0;
-        var sbErr = new StringBuilder();
+        var errors = new StringBuilder();
         // Only the given portal's folder is searched, so other portals' state is never touched.
-        CleanDirectories(Path.Combine(basePath, portalId.ToString()), sbErr, toDate, ref deletedCounter);
-        if (sbErr.Length > 0)
+        CleanDirectories(Path.Combine(basePath, portalId.ToString()), errors, toDate, ref deletedCounter);
+        if (errors.Length > 0)
         {
             // Deletion failures are collected and reported together after the walk, so one locked
             // folder does not stop the rest.
-            throw new IOException("Deleted " + deletedCounter + ", but could not delete " + sbErr.ToString());
+            throw new IOException("Deleted " + deletedCounter + ", but could not delete " + errors.ToString());
         }
     }
 
     internal static string EnsureRootDirectory()
     {
-        string caheInfoFile = basePath;
-        if (!Directory.Exists(caheInfoFile))
+        if (!Directory.Exists(basePath))
         {
-            Directory.CreateDirectory(caheInfoFile);
+            Directory.CreateDirectory(basePath);
         }
-        return caheInfoFile;
+        return basePath;
     }
     internal static string GetCacheDirectory(int portalId, string cacheKey, DateTime cachedTime)
     {
@@ -75,15 +73,15 @@ internal sealed class FileStatePersister : CachingStatePersister
     {
         // Layout is root, portal id, then one "h-" folder each for the save's year, month, day, hour
         // and minute, e.g. 3 and 2024-05-07 10:30 give "3/h-2024/h-05/h-07/h-10/h-30".
-        string retVal = Path.Combine(EnsureRootDirectory(), Path.Combine(portalId.ToString(), cachedTime.ToString("'h-'yyyy'/h-'MM'/h-'dd'/h-'HH'/h-'mm")));
+        string directory = Path.Combine(EnsureRootDirectory(), Path.Combine(portalId.ToString(), cachedTime.ToString("'h-'yyyy'/h-'MM'/h-'dd'/h-'HH'/h-'mm")));
         if (create)
         {
-            if (!Directory.Exists(retVal))
+            if (!Directory.Exists(directory))
             {
-                Directory.CreateDirectory(retVal);
+                Directory.CreateDirectory(directory);
             }
         }
-        return retVal;
+        return directory;
     }
 
     internal static string GetFilePath(int portalId, string cacheKey, DateTime cachedTime)
@@ -114,7 +112,7 @@ internal sealed class FileStatePersister : CachingStatePersister
     internal SessionCacheEntry ReadState(string fileName)
     {
         // The serializer does not keep the UTC kind, so it is set again before times are compared.
-        SessionCacheEntry dto = oJavaScriptSerializer.Deserialize<SessionCacheEntry>(File.ReadAllText(fileName));
+        SessionCacheEntry dto = serializer.Deserialize<SessionCacheEntry>(File.ReadAllText(fileName));
         dto.cachedTime = DateTime.SpecifyKind(dto.cachedTime, DateTimeKind.Utc);
         return dto;
     }
