@@ -30,11 +30,11 @@ namespace Zalnonor.Dnn.CachingProvider
 		private TabInfo _tab;
 		private string _providerName;
 		private OutputCachingProvider _provider;
-		private TimeSpan _expirations;
+		private TimeSpan _cacheDuration;
 		private bool _vary;
 		private string _varyBy;
 		private string _excludeVary;
-		private int _varyCacheID;
+		private int _maxVaryByCount;
 		private string _cacheKey;
 		private OutputCacheResponseFilter _filter;
 
@@ -44,7 +44,7 @@ namespace Zalnonor.Dnn.CachingProvider
 		/// each page: Control keeps its adapter in "adapter" and replaces it on first use unless
 		/// "did_adapter_lookup" is set; ControlAdapter keeps its control in "control".
 		/// </summary>
-		private static FieldInfo pageAdapterField = typeof(Control).GetField("adapter",BindingFlags.Instance | BindingFlags.NonPublic);
+		private static FieldInfo _pageAdapterField = typeof(Control).GetField("adapter",BindingFlags.Instance | BindingFlags.NonPublic);
 		private static FieldInfo _adapterLookupField = typeof(Control).GetField("did_adapter_lookup", BindingFlags.Instance | BindingFlags.NonPublic);
 		private static Type _controlAdapterType = typeof(ControlAdapter);
 		private static FieldInfo _controlAdapterPageField = _controlAdapterType.GetField("control", BindingFlags.Instance | BindingFlags.NonPublic);
@@ -121,7 +121,7 @@ namespace Zalnonor.Dnn.CachingProvider
 			}
 			else
 			{
-				_filter = _provider.GetResponseFilter(_tabId.Value, _varyCacheID, context.Response.Filter, _cacheKey, _expirations);
+				_filter = _provider.GetResponseFilter(_tabId.Value, _maxVaryByCount, context.Response.Filter, _cacheKey, _cacheDuration);
 				context.Response.Filter = _filter;
 			}
 		}
@@ -219,7 +219,7 @@ namespace Zalnonor.Dnn.CachingProvider
 			}
 
 			// avoid cache provider with 0 seconds for cache expirations
-			if (_expirations == TimeSpan.Zero)
+			if (_cacheDuration == TimeSpan.Zero)
 			{
 				return false;
 			}
@@ -250,8 +250,8 @@ namespace Zalnonor.Dnn.CachingProvider
 					_vary = ps.ContainsKey(ResourceStrings.ResolveString(1050580)) && ps[ResourceStrings.ResolveString(1050580)] == ResourceStrings.ResolveString(1050610);
 					_excludeVary = ps.ContainsKey(ResourceStrings.ResolveString(1050606)) ? ps[ResourceStrings.ResolveString(1050606)] : string.Empty;
 					_varyBy = ps.ContainsKey(ResourceStrings.ResolveString(1050618)) ? ps[ResourceStrings.ResolveString(1050618)] : string.Empty;
-					_varyCacheID = ps.ContainsKey(ResourceStrings.ResolveString(1050114)) && !string.IsNullOrEmpty(ps[ResourceStrings.ResolveString(1050114)]) ? int.Parse(ps[ResourceStrings.ResolveString(1050114)]) : 0;
-					_expirations = ps.ContainsKey(ResourceStrings.ResolveString(1050167)) && !string.IsNullOrEmpty(ps[ResourceStrings.ResolveString(1050167)]) ? TimeSpan.FromSeconds(int.Parse(ps[ResourceStrings.ResolveString(1050167)])) : TimeSpan.Zero;
+					_maxVaryByCount = ps.ContainsKey(ResourceStrings.ResolveString(1050114)) && !string.IsNullOrEmpty(ps[ResourceStrings.ResolveString(1050114)]) ? int.Parse(ps[ResourceStrings.ResolveString(1050114)]) : 0;
+					_cacheDuration = ps.ContainsKey(ResourceStrings.ResolveString(1050167)) && !string.IsNullOrEmpty(ps[ResourceStrings.ResolveString(1050167)]) ? TimeSpan.FromSeconds(int.Parse(ps[ResourceStrings.ResolveString(1050167)])) : TimeSpan.Zero;
 				}
 			}
 
@@ -271,8 +271,8 @@ namespace Zalnonor.Dnn.CachingProvider
 			_vary = _tab.TabSettings.ContainsKey(ResourceStrings.ResolveString(1050580)) && (string)_tab.TabSettings[ResourceStrings.ResolveString(1050580)] == ResourceStrings.ResolveString(1050610);
 			_excludeVary = _tab.TabSettings.ContainsKey(ResourceStrings.ResolveString(1050606)) ? (string)_tab.TabSettings[ResourceStrings.ResolveString(1050606)] : string.Empty;
 			_varyBy = _tab.TabSettings.ContainsKey(ResourceStrings.ResolveString(1050618)) ? (string)_tab.TabSettings[ResourceStrings.ResolveString(1050618)] : string.Empty;
-			_varyCacheID = _tab.TabSettings.ContainsKey(ResourceStrings.ResolveString(1050114)) && !string.IsNullOrEmpty((string)_tab.TabSettings[ResourceStrings.ResolveString(1050114)]) ? int.Parse((string)_tab.TabSettings[ResourceStrings.ResolveString(1050114)]) : 0;
-			_expirations = _tab.TabSettings.ContainsKey(ResourceStrings.ResolveString(1050167)) && !string.IsNullOrEmpty((string)_tab.TabSettings[ResourceStrings.ResolveString(1050167)]) ? TimeSpan.FromSeconds(int.Parse((string)_tab.TabSettings[ResourceStrings.ResolveString(1050167)])) : TimeSpan.Zero;
+			_maxVaryByCount = _tab.TabSettings.ContainsKey(ResourceStrings.ResolveString(1050114)) && !string.IsNullOrEmpty((string)_tab.TabSettings[ResourceStrings.ResolveString(1050114)]) ? int.Parse((string)_tab.TabSettings[ResourceStrings.ResolveString(1050114)]) : 0;
+			_cacheDuration = _tab.TabSettings.ContainsKey(ResourceStrings.ResolveString(1050167)) && !string.IsNullOrEmpty((string)_tab.TabSettings[ResourceStrings.ResolveString(1050167)]) ? TimeSpan.FromSeconds(int.Parse((string)_tab.TabSettings[ResourceStrings.ResolveString(1050167)])) : TimeSpan.Zero;
 		}
 
 		private void GetVaryByParams(HttpContext context)
@@ -298,18 +298,18 @@ namespace Zalnonor.Dnn.CachingProvider
 			}
 
 			// special cases
-			string[] excludeRecords;
+			string[] listedParams;
 			// When not varying by all parameters, only the listed parameters are included;
 			// otherwise all are included and the listed ones are excluded.
 			if (!_vary)
 			{
-				excludeRecords = _varyBy.Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries);
-				cacheVaryInclude.AddRange(excludeRecords);
+				listedParams = _varyBy.Split(new[] {','}, StringSplitOptions.RemoveEmptyEntries);
+				cacheVaryInclude.AddRange(listedParams);
 			}
 			else
 			{
-				excludeRecords = _excludeVary.Split(new char[] {','}, StringSplitOptions.RemoveEmptyEntries);
-				cacheVaryExclude.AddRange(excludeRecords);
+				listedParams = _excludeVary.Split(new char[] {','}, StringSplitOptions.RemoveEmptyEntries);
+				cacheVaryExclude.AddRange(listedParams);
 			}
 
 			// get unique cache key
@@ -331,7 +331,7 @@ namespace Zalnonor.Dnn.CachingProvider
 				var adapter = new PersisterSelectingAdapter();
 				// The adapter needs its page field set by hand because it is attached outside the
 				// normal adapter creation.
-				pageAdapterField.SetValue(page, adapter);
+				_pageAdapterField.SetValue(page, adapter);
 				_adapterLookupField.SetValue(page, true);
 				_controlAdapterPageField.SetValue(adapter, page);
 			}
