@@ -17,7 +17,7 @@ using System.Linq;
 namespace Zalnonor.Dnn.CachingProvider.OutputCache
 {
     /// <summary>
-    /// base ouput provider class.
+    /// base output provider class.
     /// </summary>
     public abstract class OutputCachingProviderBase : OutputCachingProvider
     {
@@ -81,24 +81,24 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
         public override bool StreamOutput(int tabId, string cacheKey, HttpContext context)
         {
             // Returns false on a miss so the caller renders the page and can cache it.
-            var val = GetCachedOutput(tabId, cacheKey);
+            var cachedOutput = GetCachedOutput(tabId, cacheKey);
 
-            if (val == null)
+            if (cachedOutput == null)
             {
                 return false;
             }
 
             // An entry with no output counts as a miss, so the caller renders the page normally.
-            if ((val.output != null))
+            if ((cachedOutput.output != null))
             {
                 context.Response.ContentEncoding = System.Text.Encoding.UTF8;
 
                 JavaScriptSerializer serializer = new JavaScriptSerializer();
                 // Saved headers are added before the body is written. Headers cannot be added
                 // after output has been flushed.
-                if (!string.IsNullOrEmpty(val.headers))
+                if (!string.IsNullOrEmpty(cachedOutput.headers))
                 {
-                    List<NameValuePair> headers = serializer.Deserialize<List<NameValuePair>>(val.headers);
+                    List<NameValuePair> headers = serializer.Deserialize<List<NameValuePair>>(cachedOutput.headers);
 
                     foreach (var item in headers)
                     {
@@ -109,9 +109,9 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
                 // This fixed header is added on every cache hit, after the replayed headers.
                 context.Response.Headers.Add(ResourceStrings.ResolveString(1050739), ResourceStrings.ResolveString(1050734));
 
-                if (!string.IsNullOrEmpty(val.cookies))
+                if (!string.IsNullOrEmpty(cachedOutput.cookies))
                 {
-                    List<NameValuePair> cookies = serializer.Deserialize<List<NameValuePair>>(val.cookies);
+                    List<NameValuePair> cookies = serializer.Deserialize<List<NameValuePair>>(cachedOutput.cookies);
 
                     foreach (var cookie in cookies)
                     {
@@ -137,7 +137,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
 
                 // The body goes out as raw bytes. ContentEncoding set above only affects text
                 // written through the response writer.
-                context.Response.BinaryWrite(val.output);
+                context.Response.BinaryWrite(cachedOutput.output);
                 return true;
             }
 
@@ -163,7 +163,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
         {
             // The expiry is an absolute UTC time. For example, a 60-second duration at 10:00:00
             // UTC gives 10:01:00 UTC.
-            CachedOutput oc = new CachedOutput()
+            CachedOutput cachedOutput = new CachedOutput()
             {
                 tabId = tabId,
                 cacheKey = cacheKey,
@@ -192,27 +192,27 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
                     }
                 }
 
-                var onht = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1050762), portalSettings.PortalId, null);
-                var onhbw = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1050847), portalSettings.PortalId, null);
-                var onhww = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1050860), portalSettings.PortalId, null);
+                var headerMode = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1050762), portalSettings.PortalId, null);
+                var headerInclude = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1050847), portalSettings.PortalId, null);
+                var headerExclude = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1050860), portalSettings.PortalId, null);
 
                 // Headers: when the mode matches this value, only headers named in the keep-list
                 // survive. Otherwise headers named in the drop-list are removed. An empty or
                 // missing list leaves every captured header in place.
-                if (onht == ResourceStrings.ResolveString(1051453))
+                if (headerMode == ResourceStrings.ResolveString(1051453))
                 {
-                    if (!string.IsNullOrEmpty(onhbw))
+                    if (!string.IsNullOrEmpty(headerInclude))
                     {
                         // The list may be separated by any of these four tokens, and empty entries
                         // are dropped. Matching against header names ignores case.
-                        var itms = onhbw.Split(new[] { ResourceStrings.ResolveString(1051429), ResourceStrings.ResolveString(1051437), ResourceStrings.ResolveString(1051482), ResourceStrings.ResolveString(1050395) }, StringSplitOptions.RemoveEmptyEntries);
-                        headers.RemoveAll(a => !itms.Contains(a.Key, StringComparer.InvariantCultureIgnoreCase));
+                        var names = headerInclude.Split(new[] { ResourceStrings.ResolveString(1051429), ResourceStrings.ResolveString(1051437), ResourceStrings.ResolveString(1051482), ResourceStrings.ResolveString(1050395) }, StringSplitOptions.RemoveEmptyEntries);
+                        headers.RemoveAll(a => !names.Contains(a.Key, StringComparer.InvariantCultureIgnoreCase));
                     }
                 }
-                else if (!string.IsNullOrEmpty(onhww))
+                else if (!string.IsNullOrEmpty(headerExclude))
                 {
-                    var itms = onhww.Split(new[] { ResourceStrings.ResolveString(1051429), ResourceStrings.ResolveString(1051437), ResourceStrings.ResolveString(1051482), ResourceStrings.ResolveString(1050395) }, StringSplitOptions.RemoveEmptyEntries);
-                    headers.RemoveAll(a => itms.Contains(a.Key, StringComparer.InvariantCultureIgnoreCase));
+                    var names = headerExclude.Split(new[] { ResourceStrings.ResolveString(1051429), ResourceStrings.ResolveString(1051437), ResourceStrings.ResolveString(1051482), ResourceStrings.ResolveString(1050395) }, StringSplitOptions.RemoveEmptyEntries);
+                    headers.RemoveAll(a => names.Contains(a.Key, StringComparer.InvariantCultureIgnoreCase));
                 }
 
                 List<NameValuePair> cookies = new List<NameValuePair>();
@@ -224,32 +224,32 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
                     cookies.Add(new NameValuePair() { Key = cookie, Value = serializer.Serialize(context.Response.Cookies[cookie]) });
                 }
 
-                var ont = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1051458), portalSettings.PortalId, null);
-                var onbw = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1051543), portalSettings.PortalId, null);
-                var onww = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1051556), portalSettings.PortalId, null);
+                var cookieMode = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1051458), portalSettings.PortalId, null);
+                var cookieInclude = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1051543), portalSettings.PortalId, null);
+                var cookieExclude = PortalController.GetPortalSetting(ResourceStrings.ResolveString(1051556), portalSettings.PortalId, null);
 
                 // The cookie mode check is the reverse of the header one. Any setting value other
                 // than this one, including an unset setting, applies the keep-list branch. Only
                 // this value applies the drop-list branch.
-                if (ont != ResourceStrings.ResolveString(1050610))
+                if (cookieMode != ResourceStrings.ResolveString(1050610))
                 {
-                    if (!string.IsNullOrEmpty(onbw))
+                    if (!string.IsNullOrEmpty(cookieInclude))
                     {
-                        var itms = onbw.Split(new[] { ResourceStrings.ResolveString(1051429), ResourceStrings.ResolveString(1051437), ResourceStrings.ResolveString(1051482), ResourceStrings.ResolveString(1050395) }, StringSplitOptions.RemoveEmptyEntries);
-                        cookies.RemoveAll(a => !itms.Contains(a.Key, StringComparer.InvariantCultureIgnoreCase));
+                        var names = cookieInclude.Split(new[] { ResourceStrings.ResolveString(1051429), ResourceStrings.ResolveString(1051437), ResourceStrings.ResolveString(1051482), ResourceStrings.ResolveString(1050395) }, StringSplitOptions.RemoveEmptyEntries);
+                        cookies.RemoveAll(a => !names.Contains(a.Key, StringComparer.InvariantCultureIgnoreCase));
                     }
                 }
-                else if (!string.IsNullOrEmpty(onww))
+                else if (!string.IsNullOrEmpty(cookieExclude))
                 {
-                    var itms = onww.Split(new[] { ResourceStrings.ResolveString(1051429), ResourceStrings.ResolveString(1051437), ResourceStrings.ResolveString(1051482), ResourceStrings.ResolveString(1050395) }, StringSplitOptions.RemoveEmptyEntries);
-                    cookies.RemoveAll(a => itms.Contains(a.Key, StringComparer.InvariantCultureIgnoreCase));
+                    var names = cookieExclude.Split(new[] { ResourceStrings.ResolveString(1051429), ResourceStrings.ResolveString(1051437), ResourceStrings.ResolveString(1051482), ResourceStrings.ResolveString(1050395) }, StringSplitOptions.RemoveEmptyEntries);
+                    cookies.RemoveAll(a => names.Contains(a.Key, StringComparer.InvariantCultureIgnoreCase));
                 }
 
-                oc.headers = serializer.Serialize(headers);
-                oc.cookies = serializer.Serialize(cookies);
+                cachedOutput.headers = serializer.Serialize(headers);
+                cachedOutput.cookies = serializer.Serialize(cookies);
             }
 
-            SaveCachedOutput(oc);
+            SaveCachedOutput(cachedOutput);
         }
 
         /// <summary>
