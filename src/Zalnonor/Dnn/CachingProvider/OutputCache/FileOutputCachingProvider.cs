@@ -143,10 +143,10 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
                     {
                         // Replaces every ".Settings" occurrence in the full path, so a folder name
                         // containing that text would also be changed.
-                        string df = f.Replace(".Settings", ".Data");
-                        if (FileSystemUtils.DeleteFileWithWait(df, 100, 200) == false)
+                        string dataFileName = f.Replace(".Settings", ".Data");
+                        if (FileSystemUtils.DeleteFileWithWait(dataFileName, 100, 200) == false)
                         {
-                            errorList.Append(df + "<br />");
+                            errorList.Append(dataFileName + "<br />");
                         }
                         else
                         {
@@ -368,9 +368,9 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
 
             // The metadata file is written after the data file, so a reader that sees new metadata
             // finds the data already complete.
-            StreamWriter str = File.CreateText(headerFileName);
-            str.Write(_serializer.Serialize(new CacheMetadata { expiryTime = cacheItem.expiryTime, headers = cacheItem.headers, cookies = cacheItem.cookies }));
-            str.Close();
+            StreamWriter writer = File.CreateText(headerFileName);
+            writer.Write(_serializer.Serialize(new CacheMetadata { expiryTime = cacheItem.expiryTime, headers = cacheItem.headers, cookies = cacheItem.cookies }));
+            writer.Close();
         }
 
     }

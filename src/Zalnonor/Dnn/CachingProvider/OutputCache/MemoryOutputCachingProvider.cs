@@ -27,7 +27,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
         internal ConcurrentDictionary<string, CachedOutput> GetTabCache(int tabId)
         {
             ConcurrentDictionary<string, CachedOutput> _tabItems;
-            bool result = _outputCaches.TryGetValue(tabId, out _tabItems);
+            _outputCaches.TryGetValue(tabId, out _tabItems);
             return _tabItems;
         }
 
@@ -57,10 +57,10 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
             // Iterating a ConcurrentDictionary while removing from it is allowed; entries added
             // meanwhile may or may not be seen.
             var cacheItems = tabCache.Where(c => c.Value.isExpired);
-            CachedOutput itm;
-            foreach (var tc in cacheItems)
+            CachedOutput removed;
+            foreach (var expired in cacheItems)
             {
-                tabCache.TryRemove(tc.Key, out itm);
+                tabCache.TryRemove(expired.Key, out removed);
             }
         }
 
@@ -101,7 +101,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
         /// </summary>
         public override void Remove(int tabId)
         {
-            var result = _outputCaches.TryRemove(tabId, out ConcurrentDictionary<string, CachedOutput> _tabItems);
+            _outputCaches.TryRemove(tabId, out ConcurrentDictionary<string, CachedOutput> _tabItems);
         }
 
         [Obsolete("This method was deprecated in 5.2.1")]
@@ -132,9 +132,9 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
             {
                 var cacheItems = cache.Value.Where(c => c.Value.isExpired);
                 CachedOutput cacheItem;
-                foreach (var cacheItem_ in cacheItems)
+                foreach (var expired in cacheItems)
                 {
-                    cache.Value.TryRemove(cacheItem_.Key, out cacheItem);
+                    cache.Value.TryRemove(expired.Key, out cacheItem);
                 }
             }
             base.PurgeExpiredItems();
@@ -157,8 +157,7 @@ namespace Zalnonor.Dnn.CachingProvider.OutputCache
 
         internal override CachedOutput GetCachedOutput(int tabId, string cacheKey)
         {
-            var msg = this.GetCachedItem(tabId, cacheKey);
-            return msg;
+            return this.GetCachedItem(tabId, cacheKey);
         }
 
         internal override void SaveCachedOutput(CachedOutput cacheItem)
