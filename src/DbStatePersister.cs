@@ -2,8 +2,8 @@ using System;
 using Zalnonor.Licensing.v1_0.Product.DnnCachingProvider;
 
 /// <summary>
-/// Keeps page state in the database through ViewStateController; the time part of the key is not used to
-/// look it up.
+/// Keeps page state in the database through ViewStateController; the time part of the key is not
+/// used to look it up.
 /// </summary>
 internal sealed class DbStatePersister : CachingStatePersister
 {
